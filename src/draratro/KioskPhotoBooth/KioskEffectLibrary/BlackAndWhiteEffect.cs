@@ -1,0 +1,6 @@
+namespace KioskEffectLibrary {
+    public class BlackAndWhiteEffect : KioskShaderEffect {
+        public BlackAndWhiteEffect() : base("BlackAndWhite") {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace KioskEffectLibrary {
+    public class SepiaEffect : KioskShaderEffect {
+        public SepiaEffect() : base("Sepia") {
+        }
+    }
+}
