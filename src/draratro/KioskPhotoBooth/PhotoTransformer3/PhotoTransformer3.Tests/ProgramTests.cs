@@ -10,6 +10,7 @@ namespace PhotoTransformer3.Tests {
     // red on the left half, blue on the right, with a yellow 10x10 square at the top left corner.
     public class ProgramTests : IDisposable {
         readonly string _dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        string _language;
 
         public ProgramTests() {
             Directory.CreateDirectory(_dir);
@@ -30,6 +31,8 @@ namespace PhotoTransformer3.Tests {
         int Run(params string[] args) {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PhotoTransformer3.exe");
             var info = new ProcessStartInfo(exe, String.Join(" ", args)) { WorkingDirectory = _dir, UseShellExecute = false };
+            if (_language != null)
+                info.EnvironmentVariables["LC_ALL"] = _language;
             using (Process process = Process.Start(info)) {
                 process.WaitForExit();
                 return process.ExitCode;
@@ -103,6 +106,13 @@ namespace PhotoTransformer3.Tests {
                 AssertColor(Color.Yellow, output.GetPixel(25, 15));
                 AssertColor(Color.Blue, output.GetPixel(95, 45));
                 AssertColor(Color.White, output.GetPixel(110, 55));
+            }
+
+            // A machine whose culture writes decimals with a comma still reads them with a point
+            _language = "de_DE.UTF-8";
+            Assert.Equal(0, Run("photo.jpg", "crop", "80.5", "40.5", "120.5", "60.5", "fullframe", "decimal.jpg"));
+            using (Bitmap output = Output("decimal.jpg")) {
+                Assert.Equal(new Size(120, 60), output.Size);
             }
         }
 

@@ -270,10 +270,10 @@ namespace PhotoTransformer3 {
         {
             Bitmap result = null;
 
-            int xx = (int)float.Parse(x);
-            int yy = (int)float.Parse(y);
-            int ww = (int)float.Parse(w);
-            int hh = (int)float.Parse(h);
+            int xx = (int)float.Parse(x, _ni);
+            int yy = (int)float.Parse(y, _ni);
+            int ww = (int)float.Parse(w, _ni);
+            int hh = (int)float.Parse(h, _ni);
 
             result = new Bitmap(ww, hh);
 
