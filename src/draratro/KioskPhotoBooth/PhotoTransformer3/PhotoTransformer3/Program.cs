@@ -22,7 +22,7 @@ namespace PhotoTransformer3 {
 
         const string PHOTO_TRANSFORMER_LOG_FILE = "photo_transformer.log";
 
-        static System.Globalization.NumberFormatInfo _ni;
+        static NumberFormatInfo _ni;
 
         [STAThread()]
         static int Main(string[] args) {
@@ -223,7 +223,7 @@ namespace PhotoTransformer3 {
 
         private static void SaveImage(UIElement control, Bitmap bitmap, string destinationFileName) {
             // Convert image to Bitmap class
-            System.Windows.Size canSize = new System.Windows.Size((double)bitmap.Width, (double)bitmap.Height);
+            System.Windows.Size canSize = new System.Windows.Size(bitmap.Width, bitmap.Height);
             RenderTargetBitmap rtb = new RenderTargetBitmap((int)canSize.Width, (int)canSize.Height, 96d, 96d, PixelFormats.Default);
             control.Measure(canSize);
             control.Arrange(new Rect(canSize));
